@@ -657,17 +657,17 @@ namespace DorvaTo
             var contadores = Cim("MSFT_StorageReliabilityCounter", @"root\microsoft\windows\storage");
             foreach (ManagementBaseObject disco in Cim("MSFT_PhysicalDisk", @"root\microsoft\windows\storage"))
             {
-                // Enlazado por DeviceId, no por posición: el orden de las dos
-                // consultas no está garantizado.
+                // Enlazado por el DeviceId, que el contador comparte con su disco, no por
+                // posición: el orden de las dos consultas no está garantizado.
                 string numero = Prop(disco, "DeviceId");
                 ManagementBaseObject contador = null;
                 foreach (ManagementBaseObject c in contadores)
                 {
-                    string instancia = Prop(c, "InstanceName") ?? string.Empty;
+                    string delContador = Prop(c, "DeviceId") ?? string.Empty;
                     // A disk with no DeviceId never links to a counter, so all its counter fields
                     // come out null.
                     if (!string.IsNullOrEmpty(numero) &&
-                        instancia.IndexOf(numero, StringComparison.OrdinalIgnoreCase) >= 0)
+                        string.Equals(delContador, numero, StringComparison.OrdinalIgnoreCase))
                     { contador = c; break; }
                 }
 

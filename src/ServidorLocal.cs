@@ -17,7 +17,7 @@ namespace DorvaTo
     {
         // Orígenes aprobados. No se usa `*`: `*` permitiría que cualquier
         // página web del PC leyera el inventario en silencio.
-        private static readonly string[] OrigenesPermitidos = new string[]{"https://picker.example", "https://www.picker.example", "https://picker-pages.example"};
+        private static readonly string[] OrigenesPermitidos = new string[]{"https://picker.example", "https://www.picker.example", "https://picker-pages.example", Instalacion.Web};
         // Puertos que se prueban en orden; se queda el primero libre.
         private static readonly int[] Puertos = new int[]{7317, 7318, 7319, 7417, 7517};
 
