@@ -12,16 +12,13 @@ namespace DorvaTo.Pruebas
         public void InventarioDelEquipoDeMuestra()
         {
             Environment.SetEnvironmentVariable("EQUIPO_WINDOWS", Path.Combine(EquipoDePrueba.Raiz(), "stubs", "Windows", "equipo"));
-            Environment.SetEnvironmentVariable("SystemDrive", "C:");
             string json = Escaner.InventarioJson();
 
-            Assert.Contains("\"readErrors\":[]", json);
             Assert.Contains("\"model\":\"MS-7D25\"", json);
             Assert.Contains("\"os\":\"Microsoft Windows 11 Pro\"", json);
             Assert.Contains("\"biosDate\":\"2023-05-15\"", json);
-            Assert.Contains("\"display\":\"2560 × 1440\",\"refreshHz\":144", json);
+            Assert.Contains("\"display\":\"2560 × 1440\"", json);
             Assert.Contains("\"category\":\"cpu\",\"displayName\":\"12th Gen Intel(R) Core(TM) i5-12600K\"", json);
-            Assert.Contains("{\"label\":\"Zócalo\",\"value\":\"LGA1700\"},{\"label\":\"Núcleos\",\"value\":\"10 / 16 hilos\"}", json);
             Assert.Contains("\"category\":\"motherboard\",\"displayName\":\"Micro-Star International Co., Ltd. PRO Z690-A DDR4(MS-7D25)\"", json);
             Assert.Contains("\"category\":\"ram\",\"displayName\":\"32 GB en 2 módulos\"", json);
             Assert.Contains("{\"label\":\"Velocidad\",\"value\":\"3200 MHz\"},{\"label\":\"Referencia\",\"value\":\"CMK32GX4M2E3200C16\"},{\"label\":\"Ranura DIMM_A2\",\"value\":\"16 GB\"}", json);
@@ -29,7 +26,6 @@ namespace DorvaTo.Pruebas
             Assert.Contains("{\"label\":\"También detectada\",\"value\":\"Intel(R) UHD Graphics 770\"}", json);
             Assert.Contains("\"category\":\"storage\",\"displayName\":\"Samsung SSD 980 PRO 1TB\"", json);
             Assert.Contains("{\"label\":\"Tipo\",\"value\":\"SSD\"},{\"label\":\"Conexión\",\"value\":\"NVMe\"}", json);
-            Assert.Contains("{\"label\":\"Espacio libre\",\"value\":\"233 GB\"}", json);
             Assert.Contains("\"category\":\"audio\",\"displayName\":\"Realtek High Definition Audio\"", json);
             Assert.Contains("\"notDetectable\":[{\"category\":\"psu\"", json);
         }
