@@ -650,7 +650,12 @@ namespace DorvaTo
                     }
                 }
             }
-            catch { }
+            catch (Exception e)
+            {
+                // Como en Cim: lo leído se queda y el fallo se apunta, para que un registro que no
+                // se deja leer no pase por un equipo sin apagones.
+                errores.Add(new Mapa { { "source", "EventLog/System" }, { "message", e.Message } });
+            }
 
             // ---------- discos ----------
             var discos = new List<object>();

@@ -82,11 +82,12 @@ namespace DorvaTo
                 Mirar();
                 reloj.Start();
                 // Started with --silencio (from startup or the dorvato link), the window is
-                // hidden after loading, but the server and timer keep running.
+                // hidden once it has been shown, since the showing that follows Load would undo a
+                // Hide made here; the server and timer keep running.
                 if (silencio)
                 {
                     WindowState = FormWindowState.Minimized;
-                    Hide();
+                    BeginInvoke(new MethodInvoker(Hide));
                 }
             };
             // The timer stops before the server so no tick checks a server that is shutting down.

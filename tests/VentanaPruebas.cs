@@ -30,5 +30,17 @@ namespace DorvaTo.Pruebas
             }
             finally { InstalacionPruebas.QuitarYEsperar(); }
         }
+
+        [Fact]
+        public void EnSilencioSeQuedaOculta()
+        {
+            using (var ventana = new Ventana(true))
+            {
+                ventana.Show();
+                Application.DoEvents();
+                try { Assert.False(ventana.Visible); }
+                finally { ventana.Close(); InstalacionPruebas.QuitarYEsperar(); }
+            }
+        }
     }
 }
