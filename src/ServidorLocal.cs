@@ -154,7 +154,7 @@ namespace DorvaTo
             {
                 string rutaDePedido = req.Url.AbsolutePath;
                 if (rutaDePedido == "/status")
-                    cuerpo = "{\"app\":\"dorvato\",\"version\":" + 2.ToString(CultureInfo.InvariantCulture) + ",\"build\":\"1.5.0\",\"ready\":true}";
+                    cuerpo = "{\"app\":\"dorvato\",\"version\":" + Escaner.SchemaVersion.ToString(CultureInfo.InvariantCulture) + ",\"build\":\"" + Escaner.Build + "\",\"ready\":true}";
                 else if (rutaDePedido == "/inventory")
                     cuerpo = Escaner.InventarioJson();
                 else if (rutaDePedido == "/health")
