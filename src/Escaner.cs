@@ -169,13 +169,13 @@ namespace DorvaTo
             var piezas = new List<object>();
 
             var sistema = new Mapa();
-            var fila = Cim("Win32_ComputerSystem");
-            if (fila.Count > 0)
+            var equipos = Cim("Win32_ComputerSystem");
+            if (equipos.Count > 0)
             {
-                sistema["manufacturer"] = Prop(fila[0], "Manufacturer");
-                sistema["model"] = Prop(fila[0], "Model");
+                sistema["manufacturer"] = Prop(equipos[0], "Manufacturer");
+                sistema["model"] = Prop(equipos[0], "Model");
                 // PCSystemType 2 = portátil; lo demás cuenta como sobremesa.
-                sistema["formFactor"] = PropNum(fila[0], "PCSystemType") == 2 ? "laptop" : "desktop";
+                sistema["formFactor"] = PropNum(equipos[0], "PCSystemType") == 2 ? "laptop" : "desktop";
             }
 
             var os = Cim("Win32_OperatingSystem");
@@ -761,10 +761,10 @@ namespace DorvaTo
             }
 
             object horas = null;
-            var squos = Cim("Win32_OperatingSystem");
-            if (squos.Count > 0)
+            var os = Cim("Win32_OperatingSystem");
+            if (os.Count > 0)
             {
-                string arranque = Prop(squos[0], "LastBootUpTime");
+                string arranque = Prop(os[0], "LastBootUpTime");
                 if (!string.IsNullOrEmpty(arranque))
                 {
                     try
