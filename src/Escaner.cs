@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
-using System.Drawing;
 using System.Globalization;
-using System.IO;
 using System.Management;
-using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace DorvaTo

@@ -1,7 +1,5 @@
 using System;
 using System.Threading;
-using Microsoft.Win32;
-using System.Management;
 using System.Windows.Forms;
 
 namespace DorvaTo

@@ -1,10 +1,8 @@
 using System;
 using System.Globalization;
-using System.Management;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace DorvaTo
 {
