@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.Eventing.Reader;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Management;
 using Microsoft.Win32;
 
@@ -212,7 +213,7 @@ namespace DorvaTo
                 string sock = Prop(cpu, "SocketDesignation") ?? string.Empty;
                 // Windows devuelve en este campo lo que le da la gana: "U3E1", "LGA1700"
                 // (sin espacio), "J4XXX". Solo lo que tiene forma de zócalo cuenta.
-                if (System.Text.RegularExpressions.Regex.IsMatch(
+                if (Regex.IsMatch(
                         sock, @"^(LGA\s?\d{3,4}|FCLGA\d{3,4}|AM[1-9]\+?|sTRX4|sWRX8|TR4|FM2\+?|SP[1-9])$"))
                     specs.Add(Spec("Zócalo", sock));
                 specs.Add(Spec("Núcleos", string.Format(CultureInfo.InvariantCulture,
@@ -533,10 +534,10 @@ namespace DorvaTo
         {
             string nombre = Prop(tarjeta, "Name") ?? string.Empty;
             string fab = Prop(tarjeta, "AdapterCompatibility") ?? string.Empty;
-            if (System.Text.RegularExpressions.Regex.IsMatch(fab, "NVIDIA") || System.Text.RegularExpressions.Regex.IsMatch(nombre, "GeForce|Quadro|RTX|GTX")) return 0;
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "RX|Radeon Pro|Vega|W[5-7]\\d{3}")) return 1;
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "Arc")) return 1;
-            if (System.Text.RegularExpressions.Regex.IsMatch(fab, "Intel") || System.Text.RegularExpressions.Regex.IsMatch(nombre, "Radeon\\(TM\\) Graphics|UHD|Iris")) return 3;
+            if (Regex.IsMatch(fab, "NVIDIA") || Regex.IsMatch(nombre, "GeForce|Quadro|RTX|GTX")) return 0;
+            if (Regex.IsMatch(nombre, "RX|Radeon Pro|Vega|W[5-7]\\d{3}")) return 1;
+            if (Regex.IsMatch(nombre, "Arc")) return 1;
+            if (Regex.IsMatch(fab, "Intel") || Regex.IsMatch(nombre, "Radeon\\(TM\\) Graphics|UHD|Iris")) return 3;
             return 2;
         }
 
@@ -550,16 +551,16 @@ namespace DorvaTo
         {
             string nombre = Prop(dispositivo, "Name") ?? string.Empty;
             string fab = Prop(dispositivo, "Manufacturer") ?? string.Empty;
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "Virtual|Sonar|Voicemeeter|CABLE|Steam Streaming")) return 9;
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "Focusrite|Scarlett|Behringer|Steinberg|PreSonus|MOTU|Audient|Native Instruments|Universal Audio|RME|Tascam|Arturia|Solid State Logic")) return 0;
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "Realtek|Conexant|VIA |ALC[0-9]|IDT|Cirrus|Sound Blaster|Creative")) return 2;
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "USB") || System.Text.RegularExpressions.Regex.IsMatch(fab, "USB"))
+            if (Regex.IsMatch(nombre, "Virtual|Sonar|Voicemeeter|CABLE|Steam Streaming")) return 9;
+            if (Regex.IsMatch(nombre, "Focusrite|Scarlett|Behringer|Steinberg|PreSonus|MOTU|Audient|Native Instruments|Universal Audio|RME|Tascam|Arturia|Solid State Logic")) return 0;
+            if (Regex.IsMatch(nombre, "Realtek|Conexant|VIA |ALC[0-9]|IDT|Cirrus|Sound Blaster|Creative")) return 2;
+            if (Regex.IsMatch(nombre, "USB") || Regex.IsMatch(fab, "USB"))
             {
                 // "gen.rico" lets the dot stand for any character, so accented and unaccented
                 // spellings both match.
-                if (!System.Text.RegularExpressions.Regex.IsMatch(fab, "gen.rico|generic", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) return 1;
+                if (!Regex.IsMatch(fab, "gen.rico|generic", RegexOptions.IgnoreCase)) return 1;
             }
-            if (System.Text.RegularExpressions.Regex.IsMatch(nombre, "High Definition Audio") && System.Text.RegularExpressions.Regex.IsMatch(fab, "NVIDIA|AMD|Intel")) return 6;
+            if (Regex.IsMatch(nombre, "High Definition Audio") && Regex.IsMatch(fab, "NVIDIA|AMD|Intel")) return 6;
             return 4;
         }
 
@@ -577,7 +578,7 @@ namespace DorvaTo
                     {
                         // Only four-digit subkeys such as 0000 are adapter instances; other
                         // subkeys are skipped.
-                        if (!System.Text.RegularExpressions.Regex.IsMatch(clave, @"^\d{4}$")) continue;
+                        if (!Regex.IsMatch(clave, @"^\d{4}$")) continue;
                         try
                         {
                             using (var sub = clase.OpenSubKey(clave))

@@ -13,7 +13,7 @@ namespace DorvaTo
         private readonly Servicio servicio;
         private readonly Label estado;
         private readonly Label detalle;
-        private readonly System.Windows.Forms.Timer reloj;
+        private readonly Timer reloj;
 
         private static readonly Color Fondo   = Color.FromArgb(14, 15, 13);
         private static readonly Color Papel   = Color.FromArgb(244, 241, 232);
@@ -26,7 +26,7 @@ namespace DorvaTo
             servicio = new Servicio();
             estado = new Label();
             detalle = new Label();
-            reloj = new System.Windows.Forms.Timer();
+            reloj = new Timer();
 
             Text = "DorvaTo";
             BackColor = Fondo;
@@ -37,7 +37,7 @@ namespace DorvaTo
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(460, 320);
             // Failing to read the icon only leaves the default form icon.
-            try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
             catch { }
 
             Label titulo = new Label();
@@ -147,7 +147,7 @@ namespace DorvaTo
             MessageBox.Show("Quitado. Gracias por probarlo.", "DorvaTo", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // Exiting lets the delayed cmd remove the folder once this process is gone, about two
             // seconds later.
-            System.Windows.Forms.Application.Exit();
+            Application.Exit();
         }
 
         // La barra de título, oscura como el resto, con el atributo de modo oscuro del DWM.
