@@ -112,9 +112,7 @@ namespace DorvaTo
             try { Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\dorvato", false); }
             catch { }
 
-            string[] carpetas = new string[2];
-            carpetas[0] = Environment.GetFolderPath(Environment.SpecialFolder.Startup);
-            carpetas[1] = CarpetaMenuInicio();
+            string[] carpetas = { Environment.GetFolderPath(Environment.SpecialFolder.Startup), CarpetaMenuInicio() };
             foreach (string carpeta in carpetas)
             {
                 try { File.Delete(Path.Combine(carpeta, "DorvaTo.lnk")); }
